@@ -463,7 +463,7 @@ namespace Quavidex.ItemUpgrader
                 // Sorted row by row, then column, so cards follow the in-game grid layout instead
                 // of list order.
                 inventoryItems = all.OrderBy(i => i.m_gridPos.y).ThenBy(i => i.m_gridPos.x).ToList();
-                inventoryContent.sizeDelta = new Vector2(0f, GridWindow.ContentHeight(
+                inventoryContent.sizeDelta = new Vector2(0f, (float)GridWindow.ContentHeight(
                     inventoryItems.Count, inventoryColumns, 66, 4));
             }
 
@@ -531,7 +531,7 @@ namespace Quavidex.ItemUpgrader
             }
             // Set before UpdateVisibleTargets so later refreshes take the cheap repaint path.
             catalogBound = true;
-            catalogContent.sizeDelta = new Vector2(0f, GridWindow.ContentHeight(matches.Count, 4, 92, 4));
+            catalogContent.sizeDelta = new Vector2(0f, (float)GridWindow.ContentHeight(matches.Count, 4, 92, 4));
             // Scroll jumps back to the top because old offsets may point past the end of the new,
             // shorter list.
             catalogContent.anchoredPosition = Vector2.zero;
