@@ -227,7 +227,7 @@ public class GameCamera : MonoBehaviour
 {
     private void LateUpdate() { UpdateMouseCapture(); }
 
-    /// <summary>The cursor is locked and hidden unless the inventory or the pause menu is shown.</summary>
+    /// <summary>The cursor is locked and hidden unless the inventory or the pause menu is shown, and free while one is.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void UpdateMouseCapture()
     {
