@@ -50,6 +50,7 @@ namespace Quavidex.ItemUpgrader.Example
             List<Component> controls = Controls();
             int n;
             Component control = words.Length > 1 && int.TryParse(words[1], out n) && n >= 1 && n <= controls.Count ? controls[n - 1] : null;
+            ItemTip tip = control == null ? null : control.GetComponent<ItemTip>();
             KeyCode key;
             double number;
             if (command == "key" && words.Length == 2 && Enum.TryParse(words[1], true, out key)) Engine.Press(key);
@@ -57,10 +58,8 @@ namespace Quavidex.ItemUpgrader.Example
                 return Math.Max(1, (int)Math.Round(number * 60));
             else if (command == "show" && words.Length == 1) Show(controls);
             else if (command == "click" && words.Length == 2 && control is IPointerClickHandler) ((IPointerClickHandler)control).OnPointerClick(new PointerEventData());
-            else if (command == "hover" && words.Length == 2 && control is Button && control.GetComponent<ItemTip>() != null)
-                control.GetComponent<ItemTip>().OnPointerEnter(new PointerEventData());
-            else if (command == "leave" && words.Length == 2 && control is Button && control.GetComponent<ItemTip>() != null)
-                control.GetComponent<ItemTip>().OnPointerExit(new PointerEventData());
+            else if (command == "hover" && words.Length == 2 && tip != null) tip.OnPointerEnter(new PointerEventData());
+            else if (command == "leave" && words.Length == 2 && tip != null) tip.OnPointerExit(new PointerEventData());
             else if (command == "type" && control is InputField)
             {
                 var field = (InputField)control;
@@ -97,8 +96,10 @@ namespace Quavidex.ItemUpgrader.Example
             if (!node.gameObject.activeSelf) return;
             Component control = (Component)node.GetComponent<Button>() ?? node.GetComponent<InputField>();
             if (control != null) { found.Add(control); return; }
-            if (node.GetComponent<ScrollRect>() != null) found.Add(node.GetComponent<ScrollRect>());
-            else if (node.GetComponent<Text>() != null && node.GetComponent<Text>().text.Length > 0) found.Add(node.GetComponent<Text>());
+            var scroll = node.GetComponent<ScrollRect>();
+            var text = node.GetComponent<Text>();
+            if (scroll != null) found.Add(scroll);
+            else if (text != null && text.text.Length > 0) found.Add(text);
             for (int i = 0; i < node.childCount; i++) Collect(node.GetChild(i), found);
         }
 

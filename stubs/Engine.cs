@@ -306,7 +306,7 @@ namespace UnityEngine
         internal static readonly List<Routine> Routines = new List<Routine>();
         internal static readonly HashSet<KeyCode> Down = new HashSet<KeyCode>();
         private static readonly HashSet<KeyCode> pressed = new HashSet<KeyCode>();
-        private static readonly Dictionary<string, MethodInfo> methods = new Dictionary<string, MethodInfo>();
+        private static readonly Dictionary<(Type, string), MethodInfo> methods = new Dictionary<(Type, string), MethodInfo>();
 
         /// <summary>The key reads as down during the next frame only.</summary>
         public static void Press(KeyCode key) { pressed.Add(key); }
@@ -341,7 +341,7 @@ namespace UnityEngine
         internal static void Call(Component target, string name)
         {
             MethodInfo method;
-            string key = target.GetType().FullName + "." + name;
+            (Type, string) key = (target.GetType(), name);
             if (!methods.TryGetValue(key, out method))
             {
                 for (Type type = target.GetType(); method == null && type != typeof(Behaviour) && type != null; type = type.BaseType)
