@@ -316,8 +316,8 @@ namespace Quavidex.ItemUpgrader
         {
             if (root == null) return;
             ItemDrop.ItemData source = plugin.Source;
-            // After a win and before the spin ends, the slot shows the stored reward instead of
-            // the current target, so a reward survives the player changing the target selection.
+            // Once a won spin has ended, the slot shows the stored reward instead of the current
+            // target, so a reward survives the player changing the target selection.
             CatalogItem target = plugin.HasReward && !plugin.Spinning ? plugin.RewardItem : plugin.Target;
 
             sourceName.text = source == null
